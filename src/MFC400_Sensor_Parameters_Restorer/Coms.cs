@@ -145,7 +145,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             // arrives later through OnSelectAdapterCompleted.
             if (infos.Length > 0)
             {
-                gdcAdapter.SelectAdapter(0, 0, infos[0].type, infos[0].usbNo);
+                gdcAdapter.SelectAdapter(1, infos[0].type, infos[0].usbNo);
             }
             else
             {
@@ -438,7 +438,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             {
                 gdcAdapter.AcyclicRequestCompleted -= OnCgRequestCompleted;
 
-                if (e.Result == AcyclicRequestResult.Successful)
+                if (e.Result == AcyclicRequestResult.ResponseOK)
                 {
                     Jaldeto.BGdcComs.AcyclicTelegram response = new AcyclicTelegram();
                     gdcAdapter.ReadAcyclicResponse(response);
@@ -463,7 +463,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             {
                 gdcAdapter.AcyclicRequestCompleted -= OnSerialNoRequestCompleted;
 
-                if (e.Result == AcyclicRequestResult.Successful)
+                if (e.Result == AcyclicRequestResult.ResponseOK)
                 {
                     Jaldeto.BGdcComs.AcyclicTelegram response = new AcyclicTelegram();
                     gdcAdapter.ReadAcyclicResponse(response);

@@ -247,7 +247,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             // 3 (the fourth item) has completed.
             int index = objectsCopiedOK + objectsCopiedFailed;
 
-            if (e.Result == AcyclicRequestResult.OK)
+            if (e.Result == AcyclicRequestResult.ResponseOK)
             {
                 downloadResult.ObjectsCopiedOK.Add(acyclicRequestList[index]);
                 
@@ -288,7 +288,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             coms.AcyclicRequestCompleted -= onSetDefaultsForProfibusCompleted;
             downloadState = DownloadState.Unstarted;
 
-            if (e.Result == AcyclicRequestResult.OK)
+            if (e.Result == AcyclicRequestResult.ResponseOK)
             {
                 // Profibus success is recorded in the factory-default flags. Factory defaults then
                 // run after the following warm start.
@@ -314,7 +314,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             downloadState = DownloadState.Unstarted;
 
             // Both outcomes go on to the next stage.
-            if (e.Result == AcyclicRequestResult.OK)
+            if (e.Result == AcyclicRequestResult.ResponseOK)
             {
                 downloadResult.FactoryDefaultsSetOK = true;
                 downloadResult.SetFactoryDefaultsCompleted = true;
@@ -337,7 +337,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             coms.AcyclicRequestCompleted -= onSetBackplaneDefaultsCompleted;
             downloadState = DownloadState.Unstarted;
 
-            if (e.Result == AcyclicRequestResult.OK)
+            if (e.Result == AcyclicRequestResult.ResponseOK)
             {
                 downloadResult.BackplaneDefaultsSetOK = true;
                 downloadResult.SetBackplaneDefaultsCompleted = true;
