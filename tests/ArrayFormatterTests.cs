@@ -1,0 +1,16 @@
+using System;
+using Xunit;
+
+namespace MFC400_Sensor_Parameters_Restorer.Tests
+{
+    public class ArrayFormatterTests
+    {
+        [Fact]
+        public void FormatsAByteArrayAsSpacedHex()
+        {
+            string text = String.Format(new ArrayFormatter(), "{0:X2}", new byte[] { 0x0A, 0xFF, 0x00 });
+
+            Assert.Equal("0A FF 00 ", text);
+        }
+    }
+}
