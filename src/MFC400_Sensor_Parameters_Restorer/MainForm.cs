@@ -156,11 +156,11 @@ namespace MFC400_Sensor_Parameters_Restorer
         }
 
         /// <summary>
-        /// The window closes for good only once the driver is closed.
+        /// The window closes for good only once an open driver is closed.
         /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (coms != null && coms.ConnectionStatus != ConnectionStatus.GdcDrvClosedFinal)
+            if (coms != null && coms.GdcAdapter.IsGdcDrvOpen)
             {
                 e.Cancel = true;
 
