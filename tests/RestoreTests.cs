@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Jaldeto.BGdcComs;
 using Xunit;
@@ -40,20 +41,28 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
             });
         }
 
+        /// <summary>
+        /// The page shown, or null while connecting.
+        /// </summary>
+        StepXControl CurrentStep()
+        {
+            return Ui.Run(() => form.Controls.OfType<StepXControl>().FirstOrDefault());
+        }
+
         T WaitForStep<T>() where T : StepXControl
         {
-            Ui.WaitFor(() => form.CurrentStep is T);
-            return (T)Ui.Run(() => form.CurrentStep);
+            Ui.WaitFor(() => CurrentStep() is T);
+            return (T)CurrentStep();
         }
 
         void Click(string buttonName)
         {
-            Ui.Run(() => ((Button)form.CurrentStep.Controls.Find(buttonName, true)[0]).PerformClick());
+            Ui.Run(() => ((Button)form.Controls.Find(buttonName, true)[0]).PerformClick());
         }
 
         int ImageIndex(string labelName)
         {
-            return Ui.Run(() => ((Label)form.CurrentStep.Controls.Find(labelName, true)[0]).ImageIndex);
+            return Ui.Run(() => ((Label)form.Controls.Find(labelName, true)[0]).ImageIndex);
         }
 
         /// <summary>
@@ -130,7 +139,7 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
             Assert.Equal(1, ImageIndex("label_StoreAsBackplaneDefault"));
 
             Click("buttonNext");
-            Assert.IsType<Step8Control>(Ui.Run(() => form.CurrentStep));
+            Assert.IsType<Step8Control>(CurrentStep());
             Assert.NotSame(failed, WaitForStep<Step9Control>());
         }
 
@@ -204,7 +213,7 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
             Start(Example);
 
             Ui.WaitFor(() => Coms.Instance().ConnectionStatus == ConnectionStatus.AdapterNotPresent);
-            Assert.Null(Ui.Run(() => form.CurrentStep));
+            Assert.Null(CurrentStep());
         }
 
         [Fact]
@@ -216,7 +225,7 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
                 Start(Example);
 
                 Ui.WaitFor(() => Coms.Instance().ConnectionStatus == ConnectionStatus.GdcDisconnected);
-                Assert.Null(Ui.Run(() => form.CurrentStep));
+                Assert.Null(CurrentStep());
             }
             finally
             {

@@ -25,14 +25,6 @@ namespace MFC400_Sensor_Parameters_Restorer
             InitializeComponent();
         }
 
-        /// <summary>
-        /// The page shown, or null while connecting.
-        /// </summary>
-        public StepXControl CurrentStep
-        {
-            get { return currentStep; }
-        }
-
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
