@@ -166,7 +166,7 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
         }
 
         [Fact]
-        public void PulledCableEndsTheDownloadWithAPartialResultAndRestartReconnects()
+        public void PulledCableEndsTheDownloadWithAPartialResultAndNextReconnects()
         {
             WriteBackupFile(BackupFile.FormatVersion, 60, bytes => BackupFile.Crc32(bytes, bytes.Length));
             Start(tempFile);
@@ -181,7 +181,8 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
             Assert.Equal(0, ImageIndex("label_DownloadBinFile"));
             Assert.Equal(0, ImageIndex("label_StoreAsDefault"));
 
-            Click("buttonRestart");
+            // Next after a disconnect closes the driver first, then starts over.
+            Click("buttonNext");
             WaitForStep<Step10Control>();
         }
 

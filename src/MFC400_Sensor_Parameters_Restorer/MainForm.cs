@@ -107,22 +107,12 @@ namespace MFC400_Sensor_Parameters_Restorer
 
             ShowStep(null);
 
-            switch (coms.ConnectionStatus)
-            {
-                case ConnectionStatus.Connected:
-                    // Next on the failure page downloads again.
-                    OnConnectionStatusChanged(this, EventArgs.Empty);
-                    break;
-
-                case ConnectionStatus.Unstarted:
-                    coms.OpenGdcDrv();
-                    break;
-
-                default:
-                    // After a disconnect the driver is closed first; Unstarted then starts again.
-                    coms.CloseGdcDrv();
-                    break;
-            }
+            // Connected (Next on the failure page) downloads again, Unstarted (Restart) starts
+            // over; after a disconnect the driver is closed first, and Unstarted then starts over.
+            if (coms.ConnectionStatus == ConnectionStatus.Connected || coms.ConnectionStatus == ConnectionStatus.Unstarted)
+                OnConnectionStatusChanged(this, EventArgs.Empty);
+            else
+                coms.CloseGdcDrv();
         }
 
         void ShowStep(StepXControl step)
