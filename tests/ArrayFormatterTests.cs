@@ -12,5 +12,13 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
 
             Assert.Equal("0A FF 00 ", text);
         }
+
+        [Fact]
+        public void OtherArgumentsGetDefaultFormattingAndAnEmptyArrayNoText()
+        {
+            string text = String.Format(new ArrayFormatter(), "{0:X2}|{1}|{2:X2}", 255, "text", new byte[0]);
+
+            Assert.Equal("FF|text|", text);
+        }
     }
 }

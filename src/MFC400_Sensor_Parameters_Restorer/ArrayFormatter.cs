@@ -29,15 +29,18 @@ namespace MFC400_Sensor_Parameters_Restorer
                 return null;
             string arrayText = String.Empty;
             byte[] byteArray = arg as byte[];
+            // Other arguments fall back to default formatting as well.
+            if (byteArray == null)
+                return null;
             int i = 0;
             // Each byte is followed by a space, so the text keeps a trailing blank; e.g. {0x0A,
-            // 0xFF} with "X2" gives "0A FF ".
-            do
+            // 0xFF} with "X2" gives "0A FF ". An empty array gives an empty text.
+            while (i != byteArray.Length)
             {
 	            arrayText += byteArray[i].ToString(format);
 	            arrayText += ' ';
                 i++;
-            }while (i != byteArray.Length);
+            }
             return arrayText;
         }
     }
