@@ -198,6 +198,32 @@ namespace MFC400_Sensor_Parameters_Restorer.Tests
         }
 
         [Fact]
+        public void ConnectsAfterOneThatLostTheSensorReadTheRightNumbers()
+        {
+            Start(Example);
+            WaitForStep<Step10Control>();
+            Coms coms = Coms.Instance();
+            bool timedOut = false;
+            EventHandler<AcyclicRequestCompletedEventArgs> onCompleted = (s, e) => timedOut = e.Result == AcyclicRequestResult.ResponseTimeOut;
+
+            // The sensor goes off while the device number request is pending; its time-out comes
+            // once the state is GdcDisconnected.
+            Ui.Run(() => { coms.AcyclicRequestCompleted += onCompleted; coms.Connect(); Ui.Stub_SwitchSensor(0); });
+            Ui.WaitFor(() => timedOut);
+            Assert.Equal(ConnectionStatus.GdcDisconnected, Ui.Run(() => coms.ConnectionStatus));
+            Ui.Run(() => coms.AcyclicRequestCompleted -= onCompleted);
+            Ui.Stub_SwitchSensor(1);
+            Ui.WaitFor(() => coms.GdcAdapter.IsAdapterLoggedIn);
+
+            for (int i = 0; i < 2; i++)
+            {
+                Ui.Run(() => coms.Connect());
+                Ui.WaitFor(() => coms.ConnectionStatus == ConnectionStatus.Connected);
+                Assert.Equal("S1234567", Ui.Run(() => coms.SensorSerialNo));
+            }
+        }
+
+        [Fact]
         public void BackupFileWithAnotherVersionOrAWrongCrcIsRefused()
         {
             WriteBackupFile(2, 1, bytes => BackupFile.Crc32(bytes, bytes.Length));

@@ -192,7 +192,9 @@ namespace MFC400_Sensor_Parameters_Restorer
             // replaced with 3 while connecting.
             gdcAdapter.AcyclicAttempts = 3;
             // Removed again in the completion handler, which only acts while the state is
-            // Connecting.
+            // Connecting; handlers left by a connect that ended in another state go first.
+            gdcAdapter.AcyclicRequestCompleted -= OnSerialNoRequestCompleted;
+            gdcAdapter.AcyclicRequestCompleted -= OnCgRequestCompleted;
             gdcAdapter.AcyclicRequestCompleted += OnCgRequestCompleted;
             gdcAdapter.SendAcyclicRequest(request);
         }
@@ -433,7 +435,8 @@ namespace MFC400_Sensor_Parameters_Restorer
         }
         private void OnCgRequestCompleted(object sender, Jaldeto.BGdcComs.AcyclicRequestCompletedEventArgs e)
         {
-            // Responses arriving in any other state are ignored and the handler stays subscribed.
+            // Responses arriving in any other state are ignored and the handler stays subscribed
+            // until the next connect removes it.
             if (connectionStatus == ConnectionStatus.Connecting)
             {
                 gdcAdapter.AcyclicRequestCompleted -= OnCgRequestCompleted;
@@ -442,9 +445,8 @@ namespace MFC400_Sensor_Parameters_Restorer
                 {
                     Jaldeto.BGdcComs.AcyclicTelegram response = new AcyclicTelegram();
                     gdcAdapter.ReadAcyclicResponse(response);
-                    // The raw response bytes are decoded as ASCII unchanged, so padding bytes
-                    // remain in the number.
-                    cgNumber = Encoding.ASCII.GetString(response.Data);
+                    // NUL padding becomes spaces, as in the serial number.
+                    cgNumber = Encoding.ASCII.GetString(response.Data).Replace('\0', ' ');
                     SendSerialNoRequest();
                 }
                 else
