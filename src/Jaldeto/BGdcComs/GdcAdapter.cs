@@ -374,6 +374,11 @@ namespace Jaldeto.BGdcComs
             if (syncContext == null)
                 syncContext = SynchronizationContext.Current;
 
+            // Refuses to reopen while an earlier close is still queued on the synchronization
+            // context.
+            if (isGdcDrvClosing)
+                throw new UnauthorizedAccessException("The underlying GDC driver is closing");
+
             try
             {
                 GdcEventCode retcode;
@@ -402,11 +407,6 @@ namespace Jaldeto.BGdcComs
             {
                 throw new IncompatibleGdcDrvException();
             }
-
-            // Refuses to reopen while an earlier close is still queued on the synchronization
-            // context.
-            if (isGdcDrvClosing)
-                throw new UnauthorizedAccessException("The underlying GDC driver is closing");
 
             isGdcDrvOpen = true;
             isGdcDrvClosing = false;
