@@ -134,7 +134,7 @@ namespace MFC400_Sensor_Parameters_Restorer
             // 
             // pictureBox1
             // 
-            this.pictureBox1.Image = ((System.Drawing.Image)(Properties.Resources.INFO));
+            this.pictureBox1.Image = Properties.Resources.INFO;
             this.pictureBox1.Location = new System.Drawing.Point(32, 104);
             this.pictureBox1.Name = "pictureBox1";
             this.pictureBox1.Size = new System.Drawing.Size(32, 32);
